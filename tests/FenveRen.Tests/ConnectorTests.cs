@@ -6,46 +6,8 @@ using Xunit;
 
 namespace FenveRen.Tests
 {
-	public class ConnectorTests : IDisposable
+	public class ConnectorTests : ServerTest
 	{
-		public const string User = "user@test0.mail.example", Friend = "friend@test0.mail.example";
-		readonly Server.Server server = new Server.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt"));
-		readonly int port;
-
-		public ConnectorTests()
-		{
-			port = server.Start(0);
-		}
-
-		public void Dispose()
-		{
-			server.Stop();
-		}
-
-		Connector Login(string user, string device)
-		{
-			Connector c = new Connector();
-			Assert.True(c.Connect("127.0.0.1", port));
-			Assert.True(c.Login(user, "secret"), c.LastError());
-			if (device != null)
-				Assert.True(c.Device(device));
-			return c;
-		}
-
-		static Notification WaitFor(Connector c, Notification.CALLBACKTYPE type)
-		{
-			for (int i = 0; i < 100; i++)
-			{
-				c.Timer();
-				Notification n = new Notification();
-				while (c.GetNotification(ref n))
-					if (n.Type == type)
-						return n;
-				Thread.Sleep(50);
-			}
-			throw new Exception("no " + type);
-		}
-
 		[Fact]
 		public void WrongPasswordIsRefusedWithItsReason()
 		{
