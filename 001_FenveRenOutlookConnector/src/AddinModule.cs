@@ -3,6 +3,10 @@ using AddinExpress.OL;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.ComponentModel;
+using System.Windows.Forms;
+using System.Threading;
+using FenveRen.Utilities;
 
 namespace FenveRen.OutlookConnector
 {
@@ -220,5 +224,355 @@ namespace FenveRen.OutlookConnector
 			return result;
 		}
 
+	}
+
+	[Guid("20929D2F-48BC-499B-A97D-7D79339D3B85")]
+	[ProgId("LanvoLin.AddinModule")]
+	public class AddinModule : AddinExpress.MSO.ADXAddinModule
+	{
+		public AddinModule()
+		{
+			InitializeComponent();
+		}
+
+		private void InitializeComponent()
+		{
+			this.components = new System.ComponentModel.Container();
+			this.adxOutlookEvents = new AddinExpress.MSO.ADXOutlookAppEvents(this.components);
+			this.adxOlFormsManager1 = new AddinExpress.OL.ADXOlFormsManager(this.components);
+			this.adxOlFormsCollectionItem1 = new AddinExpress.OL.ADXOlFormsCollectionItem(this.components);
+			// 
+			// adxOutlookEvents
+			// 
+			this.adxOutlookEvents.ExplorerViewSwitch += new AddinExpress.MSO.ADXOlExplorer_EventHandler(this.OnFolderChange);
+			this.adxOutlookEvents.CommandBarsUpdate += new System.EventHandler(this.OnCommandBarsUpdate);
+			this.adxOutlookEvents.ExplorerSelectionChange += new AddinExpress.MSO.ADXOlExplorer_EventHandler(this.OnSelectionChange);
+			// 
+			// adxOlFormsManager1
+			// 
+			this.adxOlFormsManager1.Items.Add(this.adxOlFormsCollectionItem1);
+			this.adxOlFormsManager1.OnInitialize += new AddinExpress.OL.ADXOlFormsManager.OnComponentInitialize_EventHandler(this.OnInit);
+			this.adxOlFormsManager1.SetOwner(this);
+			// 
+			// adxOlFormsCollectionItem1
+			// 
+			this.adxOlFormsCollectionItem1.Cached = AddinExpress.OL.ADXOlCachingStrategy.OneInstanceForAllFolders;
+			this.adxOlFormsCollectionItem1.ExplorerLayout = AddinExpress.OL.ADXOlExplorerLayout.WebViewPane;
+			this.adxOlFormsCollectionItem1.FolderName = "Personal Folders\\Public";
+			this.adxOlFormsCollectionItem1.FormClassName = "FenveRen.OutlookConnector.PublicFolderForm";
+			// 
+			// AddinModule
+			// 
+			this.AddinName = "LanvoLin";
+			this.SupportedApps = AddinExpress.MSO.ADXOfficeHostApp.ohaOutlook;
+			this.AddinBeginShutdown += new AddinExpress.MSO.ADXEvents_EventHandler(this.OnBeginShutdown);
+			this.AddinStartupComplete += new AddinExpress.MSO.ADXEvents_EventHandler(this.OnStartupComplete);
+
+		}
+
+		public override System.ComponentModel.IContainer GetContainer()
+		{
+			if (components == null)
+				components = new System.ComponentModel.Container();
+			return components;
+		}
+
+		[ComRegisterFunction()]
+		public static void AddinRegister(Type t)
+		{
+			AddinExpress.MSO.ADXAddinModule.ADXRegister(t);
+		}
+
+		[ComUnregisterFunction()]
+		public static void AddinUnregister(Type t)
+		{
+			AddinExpress.MSO.ADXAddinModule.ADXUnregister(t);
+		}
+
+		public override void UninstallControls()
+		{
+			base.UninstallControls();
+		}
+
+		// our code
+
+		static CFTGate m_FenveRen;
+		Thread m_Thread;
+
+		public Outlook._Application OutlookApp
+		{
+			get
+			{
+				return HostApplication as Outlook._Application;
+			}
+		}
+
+		private void OnStartupComplete(object sender, EventArgs e)
+		{
+			// m_FenveRen is static because the static ThreadProc reads it; it holds one instance
+			// per process.
+			m_FenveRen = new CFTGate();
+			try
+			{
+				if (m_FenveRen != null)
+				{
+					m_FenveRen.Start(OutlookApp);
+					m_Thread = new Thread(new ThreadStart(ThreadProc));
+					m_Thread.Start();
+				}
+			}
+			catch (Exception E)
+			{
+				MessageBox.Show(E.ToString(), "Exception in OnStartupComplete");
+			}
+		}
+
+		private void OnBeginShutdown(object sender, EventArgs e)
+		{
+			Trace.WriteLine("Begin Shutdown");
+
+			if (m_FenveRen != null)
+			{
+				m_FenveRen.Shutdown();
+				if (m_Thread != null)
+				{
+					// The wait is bounded to 10 seconds, so the client's exit is never held longer
+					// than that by the worker.
+					m_Thread.Join(10000);
+					Trace.WriteLine("Join has exited");
+				}
+				
+				m_FenveRen = null;
+			}
+			
+			// The second collect pass picks up objects that finalizers from the first pass let go
+			// of, so COM wrappers are released before the client exits.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			
+			Trace.WriteLine("Outlook connector: shut down");
+		}
+		
+		/// <summary>
+		/// Returns false before startup and after shutdown, when m_FenveRen is null.
+		/// </summary>
+		public bool isOnline()
+		{
+			if (m_FenveRen == null)
+				return false;
+			return m_FenveRen.isOnline();
+		}
+
+		/// <summary>
+		/// Reset through isSyncing use m_FenveRen without a null check, so they may only be called
+		/// between startup and shutdown.
+		/// </summary>
+		public void Reset()
+		{
+			m_FenveRen.Reset();
+		}
+		public void Disconnect()
+		{
+			m_FenveRen.Disconnect();
+		}
+
+		public void Connect()
+		{
+			m_FenveRen.Connect();
+		}
+
+		public void PropertiesUpdated()
+		{
+			m_FenveRen.PropertiesUpdated();
+		}
+
+		public void OutlookItemsUpdate(string FolderId)
+		{
+			m_FenveRen.OutlookItemsUpdate(FolderId);
+		}
+
+		public void DoRefresh()
+		{
+			m_FenveRen.Resync();
+		}
+
+		public bool isSyncing()
+		{
+			return m_FenveRen.isSyncing();
+		}
+
+		AddinExpress.MSO.ADXOutlookAppEvents adxOutlookEvents;
+		
+		AddinExpress.OL.ADXOlFormsManager adxOlFormsManager1;
+		AddinExpress.OL.ADXOlFormsCollectionItem adxOlFormsCollectionItem1;
+		
+		System.ComponentModel.IContainer components;
+
+		private static void ThreadProc()
+		{
+			// The worker waits 2 seconds before Init, so Init never runs on the thread that raised
+			// the startup event.
+			Thread.Sleep(2000);
+			try
+			{
+				Trace.WriteLine("Service Thread Started");
+				if (m_FenveRen.Init())
+				{
+					// MustShutdown is checked before and after each Run, so a Shutdown request is
+					// seen within one 500 ms sleep or one Run call.
+					while (!m_FenveRen.MustShutdown())
+					{
+						Thread.Sleep(500);
+						if (m_FenveRen.MustShutdown())
+							break;
+						try
+						{
+							// An exception from a single Run is shown and the loop goes on; only
+							// Init failing or MustShutdown ends the thread.
+							m_FenveRen.Run();
+						}
+						catch (Exception E)
+						{
+							MessageBox.Show(E.ToString(), "Exception in run()");
+						}
+						if (m_FenveRen.MustShutdown())
+							break;
+					}
+					m_FenveRen.Stop();
+				}
+				Trace.WriteLine("Service Thread Stopped");
+			}
+			catch (Exception E)
+			{
+				MessageBox.Show(E.ToString(), "Exception in thread proc");
+			}
+		}
+
+		OutlookItemsEvents m_ItemsEvents;
+
+		private void OnFolderChange(object sender, object explorer)
+		{
+			// Each view switch builds a new events object for the folder now shown.
+			m_ItemsEvents = null;
+			m_ItemsEvents = new OutlookItemsEvents(this);
+			m_ItemsEvents.ConnectTo(
+			((Outlook._Explorer)OutlookApp.ActiveExplorer()).CurrentFolder,
+			true, true);
+		}
+
+		private void OnSelectionChange(object sender, object explorer)
+		{
+			try
+			{
+				Outlook.Selection sel = ((Outlook._Explorer)OutlookApp.ActiveExplorer()).Selection;
+				// A refresh of the current folder is requested only when nothing is selected and
+				// the folder holds no items.
+				if (sel.Count == 0 &&
+				((Outlook._Explorer)OutlookApp.ActiveExplorer()).CurrentFolder.Items.Count == 0)
+					OutlookItemsUpdate(((Outlook._Explorer)OutlookApp.ActiveExplorer()).CurrentFolder.EntryID);
+			}
+			catch { }
+		}
+
+		private void OnCommandBarsUpdate(object sender, System.EventArgs e)
+		{
+		}
+
+		private static string GetPersonalFoldersFolderName(Outlook._Application OutlookApplication)
+		{
+			Outlook.MAPIFolder MAPIFolder = GetPersonalFoldersFolder(OutlookApplication);
+			try
+			{
+				if (MAPIFolder != null)
+					return MAPIFolder.Name;
+			}
+			finally
+			{
+				if (MAPIFolder != null)
+				{
+					// The folder is released here because only its name is returned to the caller.
+					Marshal.ReleaseComObject(MAPIFolder);
+					MAPIFolder = null;
+				}
+			}
+			return string.Empty;
+		}
+
+		private static Outlook.MAPIFolder GetInboxFolder(Outlook._Application OutlookApplication)
+		{
+			try
+			{
+				return GetDefaultFolder(OutlookApplication, Outlook.OlDefaultFolders.olFolderInbox);
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
+		private static Outlook.MAPIFolder GetPersonalFoldersFolder(Outlook._Application OutlookApplication)
+		{
+			Outlook.MAPIFolder MAPIFolder = GetInboxFolder(OutlookApplication);
+			try
+			{
+				// The parent of the default Inbox is the root folder of its store; the caller owns
+				// the returned folder.
+				if (MAPIFolder != null)
+					return MAPIFolder.Parent as Outlook.MAPIFolder;
+			}
+			finally
+			{
+				if (MAPIFolder != null)
+				{
+					Marshal.ReleaseComObject(MAPIFolder);
+					MAPIFolder = null;
+				}
+			}
+			return null;
+		}
+
+		private static Outlook.MAPIFolder GetDefaultFolder(Outlook._Application OutlookApplication, 
+			Outlook.OlDefaultFolders DefaultFolder)
+		{
+			Outlook.NameSpace MAPINamespace = null;
+			try
+			{
+				MAPINamespace = OutlookApplication.GetNamespace("MAPI");
+				if (MAPINamespace == null)
+					return null;
+				return MAPINamespace.GetDefaultFolder(DefaultFolder);
+			}
+			catch
+			{
+				return null;
+			}
+			finally
+			{
+				if (MAPINamespace != null)
+				{
+					Marshal.ReleaseComObject(MAPINamespace);
+					MAPINamespace = null;
+				}
+			}
+		}
+
+		private string GetMyDestinationFolderName()
+		{
+			return "Public";
+		}
+
+		private string GetFullFolderName()
+		{
+			return (GetPersonalFoldersFolderName(this.OutlookApp) + "\\" + GetMyDestinationFolderName());
+		}
+
+		private void OnInit()
+		{
+			// Replaces the designer's fixed folder path with the actual root folder name followed
+			// by "\Public".
+			adxOlFormsCollectionItem1.FolderName = GetFullFolderName();
+		}
 	}
 }

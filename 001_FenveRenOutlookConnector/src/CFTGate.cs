@@ -563,7 +563,7 @@ namespace FenveRen.OutlookConnector
                     type = (int)Outlook.OlDefaultFolders.olFolderCalendar;
                 if (Name.Contains("/notebook"))
                     type = (int)Outlook.OlDefaultFolders.olFolderNotes;
-                folder.SetValue("type", type);
+                folder.SetValue("Type", type);
                 folder.SetValue("Rights", node["rights"].InnerText);
                 // The folder name is cut into domain, mailbox and display name by peeling off one
                 // slash-delimited segment at a time after the type segment; for example
