@@ -564,7 +564,7 @@ namespace FenveRen.OutlookConnector
                 if (Name.Contains("/notebook"))
                     type = (int)Outlook.OlDefaultFolders.olFolderNotes;
                 folder.SetValue("Type", type);
-                folder.SetValue("Rights", node["rights"].InnerText);
+                folder.SetValue("rights", node["rights"].InnerText);
                 // The folder name is cut into domain, mailbox and display name by peeling off one
                 // slash-delimited segment at a time after the type segment; for example
                 // "/calendar/dom/box/Work" gives "dom", "box" and "Work". A name with fewer
@@ -1125,7 +1125,7 @@ namespace FenveRen.OutlookConnector
             // directions must keep using this exact number.
             if (DueDate.ToOADate() == 949998)	// Outlook no due date
             {
-                x.AppendField("nodue", true);
+                x.AppendField("nodue", false);
             }
             else
             {
@@ -1134,8 +1134,7 @@ namespace FenveRen.OutlookConnector
                 if (StartDate.Year == 4501)
                     StartDate = DateTime.Now;	// try to fix when we get a duration
 
-                // The "nodue" flag is sent as true in both branches, so the server cannot use it
-                // to tell dated tasks from undated ones.
+                // A "nodue" value of 1 tells the pull side that a start and a duration follow.
                 x.AppendField("nodue", true);
                 x.AppendField("start", StartDate);
                 // Duration is sent in whole seconds between start and due, for example a start of
@@ -1711,7 +1710,6 @@ namespace FenveRen.OutlookConnector
 
                     case Notification.CALLBACKTYPE.kMapiServerItemNew:
                     case Notification.CALLBACKTYPE.kMapiServerItemStore:
-                    case Notification.CALLBACKTYPE.kMapiServerFolderChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderStore:
                     case Notification.CALLBACKTYPE.kMapiServerFolderNew:
                     case Notification.CALLBACKTYPE.kMapiServerFolderParentChange:
@@ -1765,6 +1763,7 @@ namespace FenveRen.OutlookConnector
                         }
                         break;
 
+                    case Notification.CALLBACKTYPE.kMapiServerFolderChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderNameChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderRemove:
                     case Notification.CALLBACKTYPE.kMapiServerFolderMove:

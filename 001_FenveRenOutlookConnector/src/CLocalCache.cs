@@ -273,9 +273,8 @@ namespace FenveRen.OutlookConnector
 			while (m_SyncTable.Count > 0)
 				m_SyncTable.RemoveAt(0);
 
-			string FileName = Environment.GetEnvironmentVariable("HOMEDRIVE");
-			FileName += Environment.GetEnvironmentVariable("HOMEPATH");
-			FileName += "\\Application Data\\FTGOC.dat";
+			string FileName = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			FileName += "\\ftgoldada.dat";
 
 			try
 			{
