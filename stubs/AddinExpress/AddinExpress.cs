@@ -206,7 +206,7 @@ namespace AddinExpress.OL
 					item.Form?.Hide();
 					continue;
 				}
-				if (item.Form == null)
+				if (item.Form == null || item.Form.IsDisposed)
 					item.Form = (ADXOlForm)Activator.CreateInstance(m_Owner.GetType().Assembly.GetType(item.FormClassName));
 				item.Form.Show();
 				item.Form.AfterFormShow();

@@ -219,7 +219,8 @@ namespace FenveRen.Server
 			switch (args[0])
 			{
 				case "device":
-					s.Device = arg;
+					// Local ids are kept for this device as used by this account.
+					s.Device = s.User + " " + arg;
 					return "OK";
 				case "status":
 					Notify(s, Notification.CALLBACKTYPE.kMapiServerConnectionChange, int.Parse(arg), s.User, false);

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading;
 using HarmonyLib;
 
 namespace Microsoft.Office.Interop.Outlook
@@ -103,36 +104,49 @@ namespace Microsoft.Office.Interop.Outlook
 	}
 
 	/// <summary>
-	/// A cursor over a list, as Folders and Items walk with GetFirst and GetNext; removing the
-	/// current entry keeps the walk on the one after it.
+	/// A list walked with GetFirst and GetNext, with a cursor for each thread, as each of
+	/// Outlook's callers gets its own collection; removing the current entry keeps the walk on the
+	/// one after it.
 	/// </summary>
 	public class Walk<T> where T : class
 	{
 		internal List<T> m_List = new List<T>();
-		private int m_Cursor = -1;
+		private ThreadLocal<int> m_Cursor = new ThreadLocal<int>();
 
-		public int Count { get { return m_List.Count; } }
+		public int Count { get { lock (m_List) return m_List.Count; } }
 
 		public T GetFirst()
 		{
-			m_Cursor = -1;
+			m_Cursor.Value = -1;
 			return GetNext();
 		}
 
 		public T GetNext()
 		{
-			m_Cursor++;
-			return m_Cursor < m_List.Count ? m_List[m_Cursor] : null;
+			lock (m_List)
+			{
+				m_Cursor.Value++;
+				return m_Cursor.Value < m_List.Count ? m_List[m_Cursor.Value] : null;
+			}
+		}
+
+		internal void Append(T Entry)
+		{
+			lock (m_List)
+				m_List.Add(Entry);
 		}
 
 		internal void Remove(T Entry)
 		{
-			int i = m_List.IndexOf(Entry);
-			if (i == -1)
-				return;
-			m_List.RemoveAt(i);
-			if (i <= m_Cursor)
-				m_Cursor--;
+			lock (m_List)
+			{
+				int i = m_List.IndexOf(Entry);
+				if (i == -1)
+					return;
+				m_List.RemoveAt(i);
+				if (i <= m_Cursor.Value)
+					m_Cursor.Value--;
+			}
 		}
 	}
 
@@ -148,7 +162,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public MAPIFolder Add(string Name, OlDefaultFolders Type)
 		{
 			MAPIFolder folder = new MAPIFolder(Name, Type, m_Parent);
-			m_List.Add(folder);
+			Append(folder);
 			return folder;
 		}
 	}
@@ -221,11 +235,14 @@ namespace Microsoft.Office.Interop.Outlook
 
 		internal void Saved(OutlookItem Item)
 		{
-			if (m_List.Contains(Item))
+			bool known;
+			lock (m_List)
+				known = m_List.Contains(Item);
+			if (known)
 				ItemChange?.Invoke(Item);
 			else
 			{
-				m_List.Add(Item);
+				Append(Item);
 				ItemAdd?.Invoke(Item);
 			}
 		}

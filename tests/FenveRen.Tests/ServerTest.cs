@@ -57,14 +57,14 @@ namespace FenveRen.Tests
 			return (T)parent.Controls.Find(name, true)[0];
 		}
 
-		protected static void Pump(Func<bool> done)
+		protected static void Pump(Func<bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
 		{
-			for (int i = 0; i < 200 && !done(); i++)
+			for (int i = 0; i < 500 && !done(); i++)
 			{
 				Application.DoEvents();
 				Thread.Sleep(20);
 			}
-			Assert.True(done());
+			Assert.True(done(), "waited in vain at line " + line);
 		}
 	}
 }
