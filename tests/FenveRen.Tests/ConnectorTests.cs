@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Threading;
 using FenveRen.Utilities;
 using Xunit;
 
