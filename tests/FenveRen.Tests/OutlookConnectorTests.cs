@@ -133,9 +133,6 @@ namespace FenveRen.Tests
 		}
 
 		/// <summary>
-		/// Waits for a form that the add-in shows on its worker thread and acts on it there.
-		/// </summary>
-		/// <summary>
 		/// Clicks a button of a dialog that runs on another thread, where PerformClick may find
 		/// the button not yet selectable.
 		/// </summary>
@@ -156,6 +153,9 @@ namespace FenveRen.Tests
 			Click(Find<Button>(dialog, "btnOK"));
 		}
 
+		/// <summary>
+		/// Waits for a form that the add-in shows on its worker thread and acts on it there.
+		/// </summary>
 		protected static void Answer(string title, Action<Form> act)
 		{
 			Form form = null;
