@@ -80,8 +80,8 @@ namespace FenveRen.Utilities
 		}
 
 		/// <summary>
-		/// Sends a command with its data and waits for the reply; true when its status is OK, else
-		/// the status line is kept for LastError. A lost connection is closed.
+		/// Sends a command with its data and waits for the reply; true when its status is OK, which
+		/// clears LastError, else the status line is kept for it. A lost connection is closed.
 		/// </summary>
 		public bool Submit(string Command, string Data, ref string Response)
 		{
@@ -111,7 +111,10 @@ namespace FenveRen.Utilities
 					return false;
 				}
 				if (Response.StartsWith("OK"))
+				{
+					m_LastError = "";
 					return true;
+				}
 				int end = Response.IndexOf("\r\n");
 				m_LastError = end == -1 ? Response : Response.Substring(0, end);
 				if (m_LastError.StartsWith("ERR "))

@@ -30,7 +30,7 @@ namespace SelmeRen
         {
             this.components = new System.ComponentModel.Container();
             this.txtServer = new System.Windows.Forms.TextBox();
-            this.txtPort = new System.Windows.Forms.TextBox();
+            this.numPort = new System.Windows.Forms.NumericUpDown();
             this.txtUser = new System.Windows.Forms.TextBox();
             this.txtPassword = new System.Windows.Forms.TextBox();
             this.btnConnect = new System.Windows.Forms.Button();
@@ -53,13 +53,15 @@ namespace SelmeRen
             this.txtServer.TabIndex = 0;
             this.txtServer.Text = "127.0.0.1";
             // 
-            // txtPort
+            // numPort
             // 
-            this.txtPort.Location = new System.Drawing.Point(278, 12);
-            this.txtPort.Name = "txtPort";
-            this.txtPort.Size = new System.Drawing.Size(60, 20);
-            this.txtPort.TabIndex = 1;
-            this.txtPort.Text = "8090";
+            this.numPort.Location = new System.Drawing.Point(278, 12);
+            this.numPort.Maximum = 65535;
+            this.numPort.Minimum = 1;
+            this.numPort.Name = "numPort";
+            this.numPort.Size = new System.Drawing.Size(60, 20);
+            this.numPort.TabIndex = 1;
+            this.numPort.Value = 8090;
             // 
             // txtUser
             // 
@@ -167,7 +169,7 @@ namespace SelmeRen
             this.Controls.Add(this.lblPassword);
             this.Controls.Add(this.lblChat);
             this.Controls.Add(this.txtServer);
-            this.Controls.Add(this.txtPort);
+            this.Controls.Add(this.numPort);
             this.Controls.Add(this.txtUser);
             this.Controls.Add(this.txtPassword);
             this.Controls.Add(this.btnConnect);
@@ -187,7 +189,7 @@ namespace SelmeRen
         #endregion
 
         private System.Windows.Forms.TextBox txtServer;
-        private System.Windows.Forms.TextBox txtPort;
+        private System.Windows.Forms.NumericUpDown numPort;
         private System.Windows.Forms.TextBox txtUser;
         private System.Windows.Forms.TextBox txtPassword;
         private System.Windows.Forms.Button btnConnect;

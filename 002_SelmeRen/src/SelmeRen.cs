@@ -34,7 +34,7 @@ namespace SelmeRen
 
         private void btnConnect_Click(object sender, EventArgs e)
         {
-            if (connection.Connect(txtServer.Text, int.Parse(txtPort.Text)) && connection.Login(txtUser.Text, txtPassword.Text))
+            if (connection.Connect(txtServer.Text, (int)numPort.Value) && connection.Login(txtUser.Text, txtPassword.Text))
             {
                 UserName = txtUser.Text;
                 lblStatus.Text = "Connected as " + UserName;

@@ -7,12 +7,14 @@ namespace FenveRen.Tests
 	public class ConnectorTests : ServerTest
 	{
 		[Fact]
-		public void WrongPasswordIsRefusedWithItsReason()
+		public void WrongPasswordIsRefusedWithItsReasonThatASuccessClears()
 		{
 			Connector c = new Connector();
 			Assert.True(c.Connect("127.0.0.1", port));
 			Assert.False(c.Login(User, "wrong"));
 			Assert.Equal("Wrong password for " + User, c.LastError());
+			Assert.True(c.Login(User, "secret"));
+			Assert.Equal("", c.LastError());
 		}
 
 		[Fact]

@@ -22,7 +22,7 @@ namespace FenveRen.Tests
 		void LogIn(string user, string password)
 		{
 			main.Show();
-			Find<TextBox>(main, "txtPort").Text = port.ToString();
+			Find<NumericUpDown>(main, "numPort").Value = port;
 			Find<TextBox>(main, "txtUser").Text = user;
 			Find<TextBox>(main, "txtPassword").Text = password;
 			Find<Button>(main, "btnConnect").PerformClick();
