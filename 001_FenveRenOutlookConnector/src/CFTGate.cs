@@ -512,6 +512,10 @@ namespace FenveRen.OutlookConnector
                     Result = true;
                     string EntryId = ((Outlook._MAPIFolder)newFolder).EntryID;
                     folder.SetValue("olFolder", EntryId);
+                    // The new Outlook folder holds no items, so local ids kept from an earlier
+                    // link are cleared and the next pass pulls the items in.
+                    connection.ResetFolderStatus(FenveRenUrl);
+                    m_Cache.ResetFolderStatus(FenveRenUrl);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(newFolder);
                 }
             }
@@ -1188,8 +1192,8 @@ namespace FenveRen.OutlookConnector
                     case Outlook.OlRecurrenceType.olRecursMonthNth:
                         x.AppendField("recurrence_type", 5);
                         // Outlook numbers the week instance and the month from 1 while the server
-                        // fields are zero-based, so one is subtracted here; the pull side assigns
-                        // these fields back without adding one.
+                        // fields are zero-based, so one is subtracted here and added back on the
+                        // pull side.
                         x.AppendField("week_of_month", (uint)(olPattern.Instance - 1));
                         x.AppendField("n_months", (uint)olPattern.Interval);
                         int olDayOfWeek = 0;
@@ -1332,7 +1336,7 @@ namespace FenveRen.OutlookConnector
                         case 5:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursMonthNth;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText);
+                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText) + 1;
                             // Rebuilds the single-day bit mask from the zero-based day index, the
                             // inverse of the halving loop on the push side; for example an index
                             // of 3 doubles 1 three times to give 8.
@@ -1344,14 +1348,14 @@ namespace FenveRen.OutlookConnector
                         case 6:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursYearly;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText);
+                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText) + 1;
                             olPattern.DayOfMonth = int.Parse(node["day_of_month"].InnerText);
                             break;
                         case 7:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursYearNth;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText);
-                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText);
+                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText) + 1;
+                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText) + 1;
                             dayMask = 1;
                             for (uint day = 0; day < uint.Parse(node["day_of_week"].InnerText); day++)
                                 dayMask *= 2;
@@ -1541,7 +1545,7 @@ namespace FenveRen.OutlookConnector
                         case 5:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursMonthNth;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText);
+                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText) + 1;
                             int dayMask = 1;
                             for (uint day = 0; day < uint.Parse(node["day_of_week"].InnerText); day++)
                                 dayMask *= 2;
@@ -1550,14 +1554,14 @@ namespace FenveRen.OutlookConnector
                         case 6:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursYearly;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText);
+                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText) + 1;
                             olPattern.DayOfMonth = int.Parse(node["day_of_month"].InnerText);
                             break;
                         case 7:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursYearNth;
                             olPattern.Interval = int.Parse(node["n_months"].InnerText);
-                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText);
-                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText);
+                            olPattern.Instance = int.Parse(node["week_of_month"].InnerText) + 1;
+                            olPattern.MonthOfYear = int.Parse(node["month_of_year"].InnerText) + 1;
                             dayMask = 1;
                             for (uint day = 0; day < uint.Parse(node["day_of_week"].InnerText); day++)
                                 dayMask *= 2;
@@ -1710,6 +1714,7 @@ namespace FenveRen.OutlookConnector
 
                     case Notification.CALLBACKTYPE.kMapiServerItemNew:
                     case Notification.CALLBACKTYPE.kMapiServerItemStore:
+                    case Notification.CALLBACKTYPE.kMapiServerFolderChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderStore:
                     case Notification.CALLBACKTYPE.kMapiServerFolderNew:
                     case Notification.CALLBACKTYPE.kMapiServerFolderParentChange:
@@ -1763,7 +1768,6 @@ namespace FenveRen.OutlookConnector
                         }
                         break;
 
-                    case Notification.CALLBACKTYPE.kMapiServerFolderChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderNameChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderRemove:
                     case Notification.CALLBACKTYPE.kMapiServerFolderMove:

@@ -332,8 +332,10 @@ namespace FenveRen.Server
 				i = FindItem(Url, s, "W");
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(Data);
+			// A field sent twice keeps its first value, as the add-in reads it with node["name"].
 			foreach (XmlNode field in doc.DocumentElement.ChildNodes)
-				i.Fields[field.Name] = field.InnerText;
+				if (doc.DocumentElement[field.Name] == field)
+					i.Fields[field.Name] = field.InnerText;
 			if (i.Fields.ContainsKey("lurl"))
 				i.LocalIds[s.Device] = i.Fields["lurl"];
 			i.Modified = DateTime.Now;

@@ -270,8 +270,10 @@ namespace FenveRen.Tests
 			meeting.Start = new DateTime(2026, 12, 14, 9, 30, 0);
 			meeting.Duration = 15;
 			Outlook.RecurrencePattern pattern = meeting.GetRecurrencePattern();
-			pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursDaily;
+			pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursMonthNth;
 			pattern.Interval = 1;
+			pattern.Instance = 2;
+			pattern.DayOfWeekMask = Outlook.OlDaysOfWeek.olMonday;
 			pattern.PatternEndDate = new DateTime(2027, 1, 31);
 			meeting.Save();
 			Sync();
@@ -286,7 +288,9 @@ namespace FenveRen.Tests
 			Assert.Equal("Room 1", meeting.Location);
 			Assert.Equal(new DateTime(2026, 12, 14, 9, 30, 0), meeting.Start);
 			Assert.Equal(15, meeting.Duration);
-			Assert.Equal(Outlook.OlRecurrenceType.olRecursDaily, meeting.GetRecurrencePattern().RecurrenceType);
+			Assert.Equal(Outlook.OlRecurrenceType.olRecursMonthNth, meeting.GetRecurrencePattern().RecurrenceType);
+			Assert.Equal(2, meeting.GetRecurrencePattern().Instance);
+			Assert.Equal(Outlook.OlDaysOfWeek.olMonday, meeting.GetRecurrencePattern().DayOfWeekMask);
 			Assert.Equal(new DateTime(2027, 1, 31), meeting.GetRecurrencePattern().PatternEndDate);
 		}
 
@@ -364,13 +368,14 @@ namespace FenveRen.Tests
 		}
 
 		[Fact]
-		public void ServerNotificationsBringNewItemsAndRemoveDeletedOnes()
+		public void SynchronizeBringsNewServerItemsAndANotificationRemovesDeletedOnes()
 		{
 			Start(User);
 			Outlook.MAPIFolder folder = Link(Contacts);
 			Connector phone = Login(User, "phone");
 			string url = Put(phone, Contacts + "/*", "<contact><cn>Jane</cn></contact>");
-			Pump(() => folder.Items.Count == 1);
+			Sync();
+			Assert.Equal(1, folder.Items.Count);
 			Assert.True(phone.Delete(url));
 			Pump(() => folder.Items.Count == 0);
 		}
@@ -431,16 +436,28 @@ namespace FenveRen.Tests
 			bob.FileAs = "Bob";
 			bob.Save();
 			Sync();
-			module.OnBeginShutdown();
-			foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-				f.Close();
-
-			Start(User);
+			Restart();
 			Pump(() => Folders().Length == 16);
 			Sync();
 			Sync();
 			Assert.Equal(2, folder.Items.Count);
 			Assert.Equal(2, List(phone, Contacts).Length);
+
+			// A start after a version change resets; linking the Contacts again pulls both back.
+			Settings().SetValue("Version", "1.0.0");
+			Restart();
+			Answer("LanvoLin", f => f.DialogResult = DialogResult.OK);
+			folder = Link(Contacts);
+			Assert.Equal(2, folder.Items.Count);
+			Assert.Equal(2, List(phone, Contacts).Length);
+		}
+
+		protected void Restart()
+		{
+			module.OnBeginShutdown();
+			foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+				f.Close();
+			Start(User);
 		}
 	}
 }
