@@ -26,6 +26,7 @@ namespace SelmeRen
             {
                 RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName");
                 SessionId = (String)rk.GetValue("ComputerName", "unknown");
+                rk.Close();
                 DateTime now = DateTime.Now;
                 double t = now.ToOADate();
                 SessionId += t.ToString();
