@@ -149,9 +149,6 @@ namespace FenveRen.OutlookConnector
 					break;
 				case Outlook.OlItemType.olNoteItem:
 					((Outlook._NoteItem)m_Item).Move(((Outlook._NameSpace)m_Outlook.GetNamespace("MAPI")).GetDefaultFolder(Outlook.OlDefaultFolders.olFolderNotes));
-					// Notes are deleted right after the move, so the current item is also deleted
-					// here.
-					Delete();
 					break;
 			}
 		}
@@ -412,35 +409,38 @@ namespace FenveRen.OutlookConnector
 
 		private static void ThreadProc()
 		{
+			// The worker keeps its own reference, since OnBeginShutdown drops the static one when
+			// a pass outlasts its wait.
+			CFTGate gate = m_FenveRen;
 			// The worker waits 2 seconds before Init, so Init never runs on the thread that raised
 			// the startup event.
 			Thread.Sleep(2000);
 			try
 			{
 				Trace.WriteLine("Service Thread Started");
-				if (m_FenveRen.Init())
+				if (gate.Init())
 				{
 					// MustShutdown is checked before and after each Run, so a Shutdown request is
 					// seen within one 500 ms sleep or one Run call.
-					while (!m_FenveRen.MustShutdown())
+					while (!gate.MustShutdown())
 					{
 						Thread.Sleep(500);
-						if (m_FenveRen.MustShutdown())
+						if (gate.MustShutdown())
 							break;
 						try
 						{
 							// An exception from a single Run is shown and the loop goes on; only
 							// Init failing or MustShutdown ends the thread.
-							m_FenveRen.Run();
+							gate.Run();
 						}
 						catch (Exception E)
 						{
 							MessageBox.Show(E.ToString(), "Exception in run()");
 						}
-						if (m_FenveRen.MustShutdown())
+						if (gate.MustShutdown())
 							break;
 					}
-					m_FenveRen.Stop();
+					gate.Stop();
 				}
 				Trace.WriteLine("Service Thread Stopped");
 			}
@@ -454,7 +454,10 @@ namespace FenveRen.OutlookConnector
 
 		private void OnFolderChange(object sender, object explorer)
 		{
-			// Each view switch builds a new events object for the folder now shown.
+			// Each view switch builds a new events object for the folder now shown, after the one
+			// for the folder shown before lets go of it.
+			if (m_ItemsEvents != null)
+				m_ItemsEvents.RemoveConnection();
 			m_ItemsEvents = null;
 			m_ItemsEvents = new OutlookItemsEvents(this);
 			m_ItemsEvents.ConnectTo(

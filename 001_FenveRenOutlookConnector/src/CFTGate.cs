@@ -1134,17 +1134,16 @@ namespace FenveRen.OutlookConnector
             else
             {
                 // A start year of 4501 is treated as "no start date"; substituting the current
-                // time keeps the duration computed below from spanning thousands of years.
+                // time, or the due date when that has passed, keeps the duration computed below
+                // from spanning thousands of years or going below zero.
                 if (StartDate.Year == 4501)
-                    StartDate = DateTime.Now;	// try to fix when we get a duration
+                    StartDate = DateTime.Now < DueDate ? DateTime.Now : DueDate;	// try to fix when we get a duration
 
                 // A "nodue" value of 1 tells the pull side that a start and a duration follow.
                 x.AppendField("nodue", true);
                 x.AppendField("start", StartDate);
                 // Duration is sent in whole seconds between start and due, for example a start of
-                // 09:00 and a due time of 10:30 the same day gives 5400; a due date before the
-                // start gives a negative int, which the uint cast below turns into a very large
-                // value.
+                // 09:00 and a due time of 10:30 the same day gives 5400.
                 TimeSpan t = DueDate - StartDate;
                 int duration = (int)t.TotalSeconds;
                 x.AppendField("duration", (uint)duration);
@@ -1226,7 +1225,7 @@ namespace FenveRen.OutlookConnector
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(olPattern);
             }
             else
-                x.AppendField("reminder_type", 0);
+                x.AppendField("recurrence_type", 0);
 
             x.CloseKey();
             string response = "";
@@ -1402,7 +1401,7 @@ namespace FenveRen.OutlookConnector
             x.AppendField("categories", ((Outlook._AppointmentItem)OlItem).Categories);
             x.AppendField("lurl", ((Outlook._AppointmentItem)OlItem).EntryID);
 
-            x.AppendField("tzoffset", (uint)m_tzOffset);
+            x.AppendField("tzoffset", m_tzOffset);
             x.AppendField("notes", ((Outlook._AppointmentItem)OlItem).Body);
             x.AppendField("location", ((Outlook._AppointmentItem)OlItem).Location);
             x.AppendField("event_status", (uint)((Outlook._AppointmentItem)OlItem).BusyStatus);
@@ -1476,7 +1475,7 @@ namespace FenveRen.OutlookConnector
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(olPattern);
             }
             else
-                x.AppendField("reminder_type", 0);
+                x.AppendField("recurrence_type", 0);
 
             x.CloseKey();
             string response = "";
@@ -1692,7 +1691,15 @@ namespace FenveRen.OutlookConnector
                 if (!m_bSyncing)
                 {
                     m_bNeedSync = false;
-                    SyncProcess();
+                    // A pass that throws still ends, so later requests are not dropped.
+                    try
+                    {
+                        SyncProcess();
+                    }
+                    finally
+                    {
+                        m_bSyncing = false;
+                    }
                 }
             }
             UpdatePeek();
@@ -1714,9 +1721,11 @@ namespace FenveRen.OutlookConnector
 
                     case Notification.CALLBACKTYPE.kMapiServerItemNew:
                     case Notification.CALLBACKTYPE.kMapiServerItemStore:
+                    case Notification.CALLBACKTYPE.kMapiServerItemRead:
                     case Notification.CALLBACKTYPE.kMapiServerFolderChange:
                     case Notification.CALLBACKTYPE.kMapiServerFolderStore:
                     case Notification.CALLBACKTYPE.kMapiServerFolderNew:
+                    case Notification.CALLBACKTYPE.kMapiServerFolderRead:
                     case Notification.CALLBACKTYPE.kMapiServerFolderParentChange:
                         Trace.Write("Notification (general) ");
                         Trace.Write(notify.Type);
@@ -1724,11 +1733,8 @@ namespace FenveRen.OutlookConnector
                         Trace.WriteLine(notify.Url);
                         break;
 
-                    // Read notifications are handled like removals here; the Outlook copy of the
-                    // cached item is deleted.
+                    // A removal deletes the Outlook copy of the cached item.
                     case Notification.CALLBACKTYPE.kMapiServerItemRemoved:
-                    case Notification.CALLBACKTYPE.kMapiServerItemRead:
-                    case Notification.CALLBACKTYPE.kMapiServerFolderRead:
                         Trace.Write("Notification (delete) ");
                         Trace.Write(notify.Type);
                         Trace.Write(" ");

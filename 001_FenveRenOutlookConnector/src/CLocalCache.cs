@@ -160,11 +160,12 @@ namespace FenveRen.OutlookConnector
 
 		public void LoadCache()
 		{
+			XmlTextReader reader = null;
 			try
 			{
 				string FileName = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 				FileName += "\\ftgoldada.dat";
-				XmlTextReader reader = new XmlTextReader(FileName);
+				reader = new XmlTextReader(FileName);
 				reader.XmlResolver = null;
 				reader.Read();
 				XmlDocument xmldoc = new XmlDocument();
@@ -208,7 +209,8 @@ namespace FenveRen.OutlookConnector
 			}
 			catch
 			{
-
+				if (reader != null)
+					reader.Close();
 			}
 			m_bModified = false;
 		}
@@ -308,7 +310,7 @@ namespace FenveRen.OutlookConnector
 			while (i < m_SyncTable.Count)
 			{
 				CSyncData csd = m_SyncTable[i];
-				if (csd.ServerId.StartsWith(ServerId))
+				if (csd.ServerId != null && csd.ServerId.StartsWith(ServerId))
 				{
 					m_SyncTable.RemoveAt(i);
 					m_bModified = true;

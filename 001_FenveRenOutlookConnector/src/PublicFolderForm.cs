@@ -228,6 +228,8 @@ namespace FenveRen.OutlookConnector
 			RegistryKey rKeyLocal = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE", true); 
 			rKeySoftwareFenveRen=rKeyLocal.CreateSubKey("FenveRenTechnology");
 			m_rkey=rKeySoftwareFenveRen.CreateSubKey("OutlookConnector");
+			rKeySoftwareFenveRen.Close();
+			rKeyLocal.Close();
 		}
 
 		private void btnSync_Click(object sender, System.EventArgs e)

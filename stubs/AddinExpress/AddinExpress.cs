@@ -134,6 +134,15 @@ namespace AddinExpress.MSO
 			items.ItemRemove += ProcessItemRemove;
 		}
 
+		public void RemoveConnection()
+		{
+			Outlook.Items items = ((Outlook.MAPIFolder)FolderObj).Items;
+			items.ItemAdd -= ProcessItemAdd;
+			items.ItemChange -= ProcessItemChange;
+			items.ItemRemove -= ProcessItemRemove;
+			FolderObj = null;
+		}
+
 		public virtual void ProcessItemAdd(object Item)
 		{
 		}

@@ -5,7 +5,7 @@
 // Wire format: a request is a command line, a line with the byte count of its data, then the
 // data (UTF-8). A reply is "R n" and n bytes: a status line ("OK" or "ERR reason"), "\r\n" and the
 // XML payload (or a chat message's text). A notification is pushed at any time as one line
-// "N <Notification.CALLBACKTYPE> <status> <url>".
+// "N <Notification.CALLBACKTYPE> <status> <url>"; a read of an item is told to the others too.
 // A line "alert <address> <text>" typed at the console sends that user an alert.
 using System;
 using System.Collections.Generic;
@@ -242,7 +242,9 @@ namespace FenveRen.Server
 						m_Messages.Remove(arg);
 						return "OK\r\n" + message.Value;
 					}
-					return "OK\r\n" + ItemXml(FindItem(arg, s, "R"));
+					Item read = FindItem(arg, s, "R");
+					Notify(s, Notification.CALLBACKTYPE.kMapiServerItemRead, 0, read.Url, true);
+					return "OK\r\n" + ItemXml(read);
 				case "put":
 					return Put(s, arg, Data);
 				case "delete":

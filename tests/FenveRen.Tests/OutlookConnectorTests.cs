@@ -241,14 +241,19 @@ namespace FenveRen.Tests
 			Outlook.TaskItem someday = (Outlook.TaskItem)folder.Items.Add(Outlook.OlItemType.olTaskItem);
 			someday.Subject = "Someday";
 			someday.Save();
+			Outlook.TaskItem overdue = (Outlook.TaskItem)folder.Items.Add(Outlook.OlItemType.olTaskItem);
+			overdue.Subject = "Overdue";
+			overdue.DueDate = new DateTime(2020, 1, 6, 17, 0, 0);
+			overdue.Save();
 			Sync();
 
 			Connector phone = Login(User, "phone");
 			foreach (string url in List(phone, Tasks))
-				Put(phone, url, "<task><subject>" + (Get(phone, url).Contains("Report") ? "Report 2" : "Someday 2") + "</subject></task>");
+				Put(phone, url, "<task><subject>" + Get(phone, url).Split(new string[] { "<subject>" }, StringSplitOptions.None)[1].Split('<')[0] + " 2</subject></task>");
 			Sync();
 			Outlook.TaskItem[] tasks = ItemsOf<Outlook.TaskItem>(folder);
-			Assert.Equal(2, tasks.Length);
+			Assert.Equal(3, tasks.Length);
+			Assert.Equal(new DateTime(2020, 1, 6, 17, 0, 0), tasks.Single(t => t.Subject == "Overdue 2").DueDate);
 			weekly = tasks.Single(t => t.Subject == "Report 2");
 			Assert.Equal(new DateTime(2026, 12, 14, 17, 0, 0), weekly.DueDate);
 			Assert.True(weekly.IsRecurring);
@@ -368,12 +373,17 @@ namespace FenveRen.Tests
 		}
 
 		[Fact]
-		public void SynchronizeBringsNewServerItemsAndANotificationRemovesDeletedOnes()
+		public void SynchronizeBringsNewServerItemsAndOnlyARemovalNotificationDeletesThem()
 		{
 			Start(User);
 			Outlook.MAPIFolder folder = Link(Contacts);
 			Connector phone = Login(User, "phone");
 			string url = Put(phone, Contacts + "/*", "<contact><cn>Jane</cn></contact>");
+			Sync();
+			Assert.Equal(1, folder.Items.Count);
+			// A read elsewhere is told too; the second pass starts after the first has taken it in.
+			Get(phone, url);
+			Sync();
 			Sync();
 			Assert.Equal(1, folder.Items.Count);
 			Assert.True(phone.Delete(url));
@@ -450,6 +460,24 @@ namespace FenveRen.Tests
 			folder = Link(Contacts);
 			Assert.Equal(2, folder.Items.Count);
 			Assert.Equal(2, List(phone, Contacts).Length);
+		}
+
+		[Fact]
+		public void AShutdownThatOutlastsItsWaitStillLogsOut()
+		{
+			Start(User);
+			Pump(() => Folders().Length == 16);
+			Settings().SetValue("Version", "1.0.0");
+			Restart();
+			// The worker waits on the version box past the ten seconds that the shutdown waits.
+			Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "LanvoLin" && f.Visible));
+			Connector phone = Login(User, "phone");
+			module.OnBeginShutdown();
+			Answer("LanvoLin", f => f.DialogResult = DialogResult.OK);
+			// The reset logs in again, then the worker stops.
+			Assert.Equal(0, WaitFor(phone, Notification.CALLBACKTYPE.kMapiServerConnectionChange).Status);
+			Assert.Equal(1, WaitFor(phone, Notification.CALLBACKTYPE.kMapiServerConnectionChange).Status);
+			Assert.Equal(0, WaitFor(phone, Notification.CALLBACKTYPE.kMapiServerConnectionChange).Status);
 		}
 
 		protected void Restart()
