@@ -162,7 +162,8 @@ namespace FenveRen.Tests
 			Pump(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible && f.IsHandleCreated)) != null);
 			form.Invoke(act, form);
 			// The dialog's loop sees that it was closed only with its next message.
-			Pump(() => { if (form.Visible) form.BeginInvoke(new Action(() => { })); return !form.Visible; });
+			// A dialog on another thread may lose its handle while it still reads as visible.
+			Pump(() => { try { if (form.Visible) form.BeginInvoke(new Action(() => { })); } catch (InvalidOperationException) { } return !form.Visible || !form.IsHandleCreated; });
 		}
 
 		[Fact]
