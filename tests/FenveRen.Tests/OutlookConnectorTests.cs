@@ -160,7 +160,8 @@ namespace FenveRen.Tests
 		{
 			Form form = null;
 			Pump(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible && f.IsHandleCreated)) != null);
-			form.Invoke(act, form);
+			// Mono's Invoke runs at once on this thread, beside the dialog's Load; BeginInvoke waits its turn.
+			form.EndInvoke(form.BeginInvoke(act, form));
 			// The dialog's loop sees that it was closed only with its next message.
 			// A dialog on another thread may lose its handle while it still reads as visible.
 			Pump(() => { try { if (form.Visible) form.BeginInvoke(new Action(() => { })); } catch (InvalidOperationException) { } return !form.Visible || !form.IsHandleCreated; });
@@ -467,7 +468,8 @@ namespace FenveRen.Tests
 		public void AShutdownThatOutlastsItsWaitStillLogsOut()
 		{
 			Start(User);
-			Pump(() => Folders().Length == 16);
+			// A pass that ends writes the version, so the old one is set once a pass is over.
+			Sync();
 			Settings().SetValue("Version", "1.0.0");
 			Restart();
 			// The worker waits on the version box past the ten seconds that the shutdown waits.
