@@ -162,9 +162,8 @@ namespace FenveRen.Tests
 			Pump(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible && f.IsHandleCreated)) != null);
 			// Mono's Invoke runs at once on this thread, beside the dialog's Load; BeginInvoke waits its turn.
 			form.EndInvoke(form.BeginInvoke(act, form));
-			// The dialog's loop sees that it was closed only with its next message.
 			// A dialog on another thread may lose its handle while it still reads as visible.
-			Pump(() => { try { if (form.Visible) form.BeginInvoke(new Action(() => { })); } catch (InvalidOperationException) { } return !form.Visible || !form.IsHandleCreated; });
+			Pump(() => !form.Visible || !form.IsHandleCreated);
 		}
 
 		[Fact]
