@@ -160,7 +160,8 @@ namespace FenveRen.Tests
 		{
 			Form form = null;
 			Pump(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible && f.IsHandleCreated)) != null);
-			// Mono's Invoke runs at once on this thread, beside the dialog's Load; BeginInvoke waits its turn.
+			// Mono's Invoke runs at once on this thread, beside the dialog's Load; BeginInvoke waits
+			// its turn.
 			form.EndInvoke(form.BeginInvoke(act, form));
 			// A dialog on another thread may lose its handle while it still reads as visible.
 			Pump(() => !form.Visible || !form.IsHandleCreated);
