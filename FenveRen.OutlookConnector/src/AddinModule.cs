@@ -458,7 +458,6 @@ namespace FenveRen.OutlookConnector
 			// for the folder shown before lets go of it.
 			if (m_ItemsEvents != null)
 				m_ItemsEvents.RemoveConnection();
-			m_ItemsEvents = null;
 			m_ItemsEvents = new OutlookItemsEvents(this);
 			m_ItemsEvents.ConnectTo(
 			((Outlook._Explorer)OutlookApp.ActiveExplorer()).CurrentFolder,

@@ -127,8 +127,7 @@ namespace FenveRen.OutlookConnector
         {
             RegistryKey activeComputerName = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName");
 
-            string s = (string)activeComputerName.GetValue("ComputerName", "unknown");
-            return s;
+            return (string)activeComputerName.GetValue("ComputerName", "unknown");
         }
 
         private void SaveCache()
@@ -221,7 +220,6 @@ namespace FenveRen.OutlookConnector
                 m_bWorkOffline = true;
             else
             {
-                string UserName = m_rkey.GetValue("user", "").ToString();
                 this.Password = dialog.Password;
                 // A changed account makes the existing local data belong to another account, so a
                 // full reset is flagged before the new credentials are stored.
@@ -304,7 +302,7 @@ namespace FenveRen.OutlookConnector
         /// the next sync rebuilds everything from the server. It runs from Run, after the
         /// connection and version checks.
         /// </summary>
-        private void ResetA()
+        private void DoReset()
         {
             try
             {
@@ -595,7 +593,7 @@ namespace FenveRen.OutlookConnector
             // The UTC offset is reduced from ticks to whole seconds, 10,000,000 ticks per second;
             // for example an offset of +1 hour gives 3600, and a half-hour zone such as +5:30
             // gives 19800.
-            m_tzOffset = (int)((TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Ticks) / 10000000);
+            m_tzOffset = (int)((TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Ticks) / TimeSpan.TicksPerSecond);
             m_bSyncing = true;
             // The server reply begins with a status line; the XML payload starts after the first
             // CRLF, which is why the text from index + 2 is parsed.
@@ -775,10 +773,10 @@ namespace FenveRen.OutlookConnector
 
                                     switch (items.Type())
                                     {
-                                        case Outlook.OlItemType.olNoteItem: itemLocalUrl = ((Outlook._NoteItem)((Outlook.NoteItem)olItem)).EntryID; break;
-                                        case Outlook.OlItemType.olContactItem: itemLocalUrl = ((Outlook._ContactItem)((Outlook.ContactItem)olItem)).EntryID; break;
-                                        case Outlook.OlItemType.olAppointmentItem: itemLocalUrl = ((Outlook._AppointmentItem)((Outlook.AppointmentItem)olItem)).EntryID; break;
-                                        case Outlook.OlItemType.olTaskItem: itemLocalUrl = ((Outlook._TaskItem)((Outlook.TaskItem)olItem)).EntryID; break;
+                                        case Outlook.OlItemType.olNoteItem: itemLocalUrl = ((Outlook._NoteItem)olItem).EntryID; break;
+                                        case Outlook.OlItemType.olContactItem: itemLocalUrl = ((Outlook._ContactItem)olItem).EntryID; break;
+                                        case Outlook.OlItemType.olAppointmentItem: itemLocalUrl = ((Outlook._AppointmentItem)olItem).EntryID; break;
+                                        case Outlook.OlItemType.olTaskItem: itemLocalUrl = ((Outlook._TaskItem)olItem).EntryID; break;
                                     }
                                     // The new Outlook EntryID is reported to the server so that
                                     // later server listings carry it as the local id.
@@ -849,7 +847,7 @@ namespace FenveRen.OutlookConnector
                         CSyncData item = m_Cache.FindByDeviceId(items.EntryId());
                         foreach (XmlNode node in files.FirstChild.ChildNodes)
                         {
-                            itemUrl = (string)node["url"].InnerText;
+                            itemUrl = node["url"].InnerText;
                             if (itemUrl == item.ServerId)
                             {
                                 DateTime serverModified = DateTime.Parse(node["modified"].InnerText);
@@ -899,7 +897,7 @@ namespace FenveRen.OutlookConnector
                 {
                     XmlNode rootNode = newItem.FirstChild;
 
-                    Trace.WriteLine("SyncPul");
+                    Trace.WriteLine("SyncPull");
                     switch (Type)
                     {
                         case Outlook.OlItemType.olNoteItem:
@@ -1044,7 +1042,7 @@ namespace FenveRen.OutlookConnector
                 XmlDocument newItem = new XmlDocument();
                 newItem.LoadXml(response.Substring(index + 2));
                 item.ServerDate = DateTime.Parse(newItem.FirstChild["modified"].InnerText);
-                item.ServerId = ((XmlNode)newItem.FirstChild)["url"].InnerText;
+                item.ServerId = newItem.FirstChild["url"].InnerText;
                 item.bSeenInServer = true;
                 return true;
             }
@@ -1089,9 +1087,9 @@ namespace FenveRen.OutlookConnector
 
             // The EntryID is read after Save, because a new item may get its EntryID only once it
             // has been saved.
-            string ltemLocalUrl = ((Outlook._ContactItem)OlItem).EntryID;
-            m_Cache.SeenInDevice(ltemLocalUrl, Url);
-            CSyncData item = m_Cache.FindByDeviceId(ltemLocalUrl);
+            string itemLocalUrl = ((Outlook._ContactItem)OlItem).EntryID;
+            m_Cache.SeenInDevice(itemLocalUrl, Url);
+            CSyncData item = m_Cache.FindByDeviceId(itemLocalUrl);
             item.DeviceDate = System.DateTime.Now;
             item.ServerDate = DateTime.Parse(node["modified"].InnerText);
             item.bSeenInServer = true;
@@ -1105,8 +1103,7 @@ namespace FenveRen.OutlookConnector
 
             x.OpenKey("task");
 
-            string Subject = ((Outlook._TaskItem)OlItem).Subject;
-            x.AppendField("subject", Subject);
+            x.AppendField("subject", ((Outlook._TaskItem)OlItem).Subject);
             x.AppendField("categories", ((Outlook._TaskItem)OlItem).Categories);
             x.AppendField("lurl", ((Outlook._TaskItem)OlItem).EntryID);
             x.AppendField("notes", ((Outlook._TaskItem)OlItem).Body);
@@ -1280,9 +1277,8 @@ namespace FenveRen.OutlookConnector
             if (Int16.Parse(node["nodue"].InnerText) == 1)
             {
                 DateTime start = DateTime.Parse(node["start"].InnerText);
-                DateTime due = start;
                 uint duration = uint.Parse(node["duration"].InnerText);
-                due = start.AddSeconds(duration);
+                DateTime due = start.AddSeconds(duration);
                 ((Outlook._TaskItem)OlItem).StartDate = start;
                 ((Outlook._TaskItem)OlItem).DueDate = due;
             }
@@ -1307,8 +1303,6 @@ namespace FenveRen.OutlookConnector
             uint recurrencetype = uint.Parse(node["recurrence_type"].InnerText);
             if (recurrencetype > 0)
             {
-                string patternEnd;
-                DateTime patternenddate;
                 Outlook.RecurrencePattern olPattern = ((Outlook._TaskItem)OlItem).GetRecurrencePattern();
                 if (olPattern != null)
                 {
@@ -1325,7 +1319,7 @@ namespace FenveRen.OutlookConnector
                         case 3:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursWeekly;
                             olPattern.Interval = int.Parse(node["n_weeks"].InnerText);
-                            olPattern.DayOfWeekMask = (Outlook.OlDaysOfWeek)(int)uint.Parse(node["weekday"].InnerText);
+                            olPattern.DayOfWeekMask = (Outlook.OlDaysOfWeek)uint.Parse(node["weekday"].InnerText);
                             break;
                         case 4:
                             olPattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursMonthly;
@@ -1368,9 +1362,7 @@ namespace FenveRen.OutlookConnector
                         switch (uint.Parse(node["recurrence_endcondition"].InnerText))
                         {
                             case 1:
-                                patternEnd = node["recurrence_end"].InnerText;
-                                patternenddate = DateTime.Parse(patternEnd);
-                                olPattern.PatternEndDate = patternenddate; break;
+                                olPattern.PatternEndDate = DateTime.Parse(node["recurrence_end"].InnerText); break;
                         }
                     }
                     catch { }
@@ -1383,8 +1375,7 @@ namespace FenveRen.OutlookConnector
             m_Cache.SeenInDevice(((Outlook._TaskItem)OlItem).EntryID, Url);
             CSyncData item = m_Cache.FindByDeviceId(((Outlook._TaskItem)OlItem).EntryID);
             item.DeviceDate = System.DateTime.Now;
-            DateTime q = DateTime.Parse(node["modified"].InnerText);
-            item.ServerDate = q;
+            item.ServerDate = DateTime.Parse(node["modified"].InnerText);
             item.bSeenInServer = true;
             item.bSeenInDevice = true;
             // This method always returns false, even after the item is saved and cached, so a
@@ -1488,7 +1479,7 @@ namespace FenveRen.OutlookConnector
                 XmlDocument newItem = new XmlDocument();
                 newItem.LoadXml(response.Substring(index + 2));
                 item.ServerDate = DateTime.Parse(newItem.FirstChild["modified"].InnerText);
-                item.ServerId = ((XmlNode)newItem.FirstChild)["url"].InnerText;
+                item.ServerId = newItem.FirstChild["url"].InnerText;
                 item.bSeenInServer = true;
                 item.bSeenInDevice = true;
                 return true;
@@ -1507,8 +1498,7 @@ namespace FenveRen.OutlookConnector
 
             DateTime start = DateTime.Parse(node["start"].InnerText);
             ((Outlook._AppointmentItem)OlItem).ClearRecurrencePattern();
-            string duration = node["duration"].InnerText;
-            ((Outlook._AppointmentItem)OlItem).Duration = Math.Abs(int.Parse(duration) / 60);
+            ((Outlook._AppointmentItem)OlItem).Duration = Math.Abs(int.Parse(node["duration"].InnerText) / 60);
             ((Outlook._AppointmentItem)OlItem).Start = start;
             ((Outlook._AppointmentItem)OlItem).AllDayEvent = (int.Parse(node["allday"].InnerText) == 1);
 
@@ -1571,8 +1561,7 @@ namespace FenveRen.OutlookConnector
                     switch (int.Parse(node["recurrence_endcondition"].InnerText))
                     {
                         case 1: 
-                            DateTime patternenddate = DateTime.Parse(node["recurrence_end"].InnerText);
-                            olPattern.PatternEndDate = patternenddate; 
+                            olPattern.PatternEndDate = DateTime.Parse(node["recurrence_end"].InnerText);
                             break;
                         // An end condition of 2 means a fixed occurrence count; any value other
                         // than 1 or 2 leaves the pattern with no end.
@@ -1586,8 +1575,7 @@ namespace FenveRen.OutlookConnector
             m_Cache.SeenInDevice(((Outlook._AppointmentItem)OlItem).EntryID, Url);
             CSyncData item = m_Cache.FindByDeviceId(((Outlook._AppointmentItem)OlItem).EntryID);
             item.DeviceDate = System.DateTime.Now;
-            DateTime q = DateTime.Parse((string)node["modified"].InnerText);
-            item.ServerDate = q;
+            item.ServerDate = DateTime.Parse(node["modified"].InnerText);
             item.bSeenInServer = true;
             item.bSeenInDevice = true;
             // Like the task pull, this always returns false after saving.
@@ -1675,7 +1663,7 @@ namespace FenveRen.OutlookConnector
             if (m_bReset)
             {
                 m_bReset = false;
-                ResetA();
+                DoReset();
             }
 
             if (m_PendingUpdates.Count > 0)

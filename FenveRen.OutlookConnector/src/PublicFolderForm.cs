@@ -261,12 +261,12 @@ namespace FenveRen.OutlookConnector
 			// Suppresses onCheckChanged while items are added with their Checked state preset.
 			ignoreChanges=true;
 			Microsoft.Win32.RegistryKey rFolders=m_rkey.CreateSubKey("Folders");
-			string[] mailboxNames=rFolders.GetSubKeyNames();
+			string[] recordedUrls=rFolders.GetSubKeyNames();
 			Microsoft.Win32.RegistryKey rFolder;
 			listView1.Items.Clear();
-			for(int i=0;i<mailboxNames.Length;++i)
+			for(int i=0;i<recordedUrls.Length;++i)
 			{
-				rFolder=rFolders.OpenSubKey(mailboxNames[i],true);
+				rFolder=rFolders.OpenSubKey(recordedUrls[i],true);
 				// Type is used as the image index, so it must fall within the 14 images in
 				// imageList1.
 				int type=(int)rFolder.GetValue("Type");
@@ -277,8 +277,7 @@ namespace FenveRen.OutlookConnector
 				string olFolderName="";
 				if(olfolder!="")
 				{
-					Outlook.MAPIFolder folder;
-					folder=CFTGate.FindFolder(olfolder);
+					Outlook.MAPIFolder folder=CFTGate.FindFolder(olfolder);
 					// A linked folder that no longer exists is unlinked in the registry and shown
 					// unchecked.
 					if(folder!=null)
@@ -295,7 +294,7 @@ namespace FenveRen.OutlookConnector
 				ListViewItem lvi=new ListViewItem();
 				// The Tag holds the registry subkey name that SetMonitorState uses to identify the
 				// entry.
-				lvi.Tag=mailboxNames[i];
+				lvi.Tag=recordedUrls[i];
 				lvi.ImageIndex=type;
 				lvi.Checked=(olfolder!="");
 				lvi.SubItems.Add(olFolderName);
@@ -349,8 +348,7 @@ namespace FenveRen.OutlookConnector
 			
 			btnConnectToggle.Text="Disconnect";
 			connected=true;
-			bool syncing=addin.isSyncing();
-			btnSync.Enabled=!syncing;
+			btnSync.Enabled=!addin.isSyncing();
 		}
 		private void btnConnectToggle_Click(object sender, System.EventArgs e)
 		{
