@@ -27,9 +27,7 @@ namespace SelmeRen
                 RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName");
                 SessionId = (String)rk.GetValue("ComputerName", "unknown");
                 rk.Close();
-                DateTime now = DateTime.Now;
-                double t = now.ToOADate();
-                SessionId += t.ToString();
+                SessionId += DateTime.Now.ToOADate().ToString();
             }
 
             // Spaces are removed, then runs of commas are collapsed, e.g. "a, ,,b" becomes
@@ -84,8 +82,7 @@ namespace SelmeRen
         }
         public void AddText(String From, String Text, Color myColor)
         {
-            DateTime now = DateTime.Now;
-            String sNow = now.ToShortTimeString();
+            String sNow = DateTime.Now.ToShortTimeString();
             // SelectionColor applies to text appended after it, so the header and body colours
             // must be set before each append.
             szIn.SelectionColor = myColor;
@@ -97,8 +94,7 @@ namespace SelmeRen
         }
         public void Alert(String From, String Text, Color myColor)
         {
-            DateTime now = DateTime.Now;
-            String sNow = now.ToShortTimeString();
+            String sNow = DateTime.Now.ToShortTimeString();
             szIn.SelectionColor = myColor;
             // From is not shown here, and no newline is added before the alert.
             szIn.AppendText("[" + sNow + "] Alert!  ");
@@ -108,8 +104,7 @@ namespace SelmeRen
         }
         public void AddNotification(String From, String Text, Color myColor)
         {
-            DateTime now = DateTime.Now;
-            String sNow = now.ToShortTimeString();
+            String sNow = DateTime.Now.ToShortTimeString();
             szIn.SelectionColor = myColor;
             szIn.AppendText("\n[" + sNow + "] ******** " + From + " " + Text);
             szIn.Select(szIn.Text.Length, 0);
